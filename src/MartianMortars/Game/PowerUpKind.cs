@@ -1,0 +1,4 @@
+namespace MartianMortars.Game;
+
+/// <summary>One kind of power-up.</summary>
+public enum PowerUpKind { Repair, Dome, RapidFire, HeavyShells }

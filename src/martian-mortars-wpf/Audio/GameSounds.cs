@@ -1,0 +1,50 @@
+using System.Windows;
+using MartianMortars.Game;
+
+namespace MartianMortars.Audio;
+
+/// <summary>
+/// Everything the arena plays: which effect each event calls and how loudly,
+/// at what pitch and panned to where on the planet.
+/// </summary>
+public sealed class GameSounds
+{
+    private readonly GameEngine _game;
+    private readonly SoundBoard _board;
+    private readonly Random _rng = new();
+    private readonly Dictionary<Player, bool> _loaded = [];
+    private int _asteroidCount;
+    private bool _stormBrewing, _windstorm;
+    private VentPhase? _ventPhase;
+    private GamePhase _phase;
+
+    public GameSounds(GameEngine game, SoundBoard board)
+    {
+        _game = game;
+        _board = board;
+        foreach (Player p in game.Players) _loaded[p] = p.IsLoaded;
+        _phase = game.Phase;
+
+        game.ShotFired += OnShotFired;
+        game.Impact += OnImpact;
+        game.LightningStruck += (at, _) => _board.Play(Sound.Thunder, 0.9, Vary(0.03), PanAt(at));
+        game.LavaSplat += at => _board.Play(Sound.LavaSplat, 0.18, Vary(0.15), PanAt(at));
+        game.DomeCracked += p => _board.Play(Sound.DomeCrack, 0.45, Vary(0.05), PanAt(p.Base));
+        game.DomeShattered += p => _board.Play(Sound.DomeShatter, 0.55, Vary(0.05), PanAt(p.Base));
+        game.PowerUpCollected += (p, _) => _board.Play(Sound.PowerUp,
+            p.IsComputer ? 0.3 : 0.4, p.IsComputer ? 0.8 : 1, PanAt(p.Base));
+    }
+
+    private void OnShotFired(Shell shell) =>
+        _board.Play(shell.IsHeavy ? Sound.HeavyShot : Sound.Shot, 0.55, Vary(0.05), PanAt(shell.Position));
+
+    private void OnImpact(Point at, double radius) =>
+        _board.Play(Sound.Explosion, Math.Clamp(0.4 + 0.3 * (radius / 60), 0.4, 0.85),
+            Vary(0.05) / Math.Sqrt(radius / 60), PanAt(at));
+
+    /// <summary>A slightly different pitch each time, so the same sound played twice running
+    /// doesn't sound like it stuck and was heard twice.</summary>
+    private double Vary(double spread) => 1 + (_rng.NextDouble() * 2 - 1) * spread;
+
+    private static double PanAt(Point at) => Math.Clamp(at.X / 1200 * 2 - 1, -1, 1) * 0.7;
+}
