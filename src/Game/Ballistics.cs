@@ -4,7 +4,7 @@ namespace MartianMortars.Game;
 
 public static class Ballistics
 {
-    public const double TimeStep = 1.0 / 120.0;
+    public const double StepSeconds = 1.0 / 120.0;
 
     /// Gravity always pulls towards the planet's centre.
     public static (Point position, Vector velocity) Step(Point position, Vector velocity, Planet planet, double wind, double dt)
@@ -21,9 +21,9 @@ public static class Ballistics
         Point position = start;
         Vector velocityNow = velocity;
         bool launched = false;
-        for (double t = 0; t < maxSeconds; t += TimeStep)
+        for (double t = 0; t < maxSeconds; t += StepSeconds)
         {
-            var (nextPosition, nextVelocity) = Step(position, velocityNow, planet, wind, TimeStep);
+            var (nextPosition, nextVelocity) = Step(position, velocityNow, planet, wind, StepSeconds);
             position = nextPosition;
             velocityNow = nextVelocity;
 

@@ -1,4 +1,4 @@
 namespace MartianMortars.Game;
 
 /// <summary>Where a game is at — mid-play, winding down over the last of a volley, or spent.</summary>
-public enum GamePhase { Playing, Ending, GameOver }
+public enum GamePhase { Aiming, Ending, GameOver }

@@ -2,9 +2,6 @@ using System.Windows;
 
 namespace MartianMortars.Game;
 
-/// <summary>What a capsule gives the player who picks it up.</summary>
-public enum PowerUpKind { Repair, Dome, RapidFire, HeavyShells }
-
 /// <summary>A capsule falling onto the planet.</summary>
 public sealed class PowerUp(PowerUpKind kind, Point start, double minX, double maxX)
 {

@@ -841,7 +841,7 @@ public sealed partial class GameRenderer
             _tornadoX = tornado.X;
         if (_tornadoLayer.Opacity <= 0) return;
 
-        double baseY = _game.Planet.SurfacePoint(Math.Clamp(_tornadoX, 1, GameEngine.Width - 1)).Y + 22;
+        double baseY = _game.Planet.SurfacePoint(Math.Clamp(_tornadoX, 1, Planet.WorldWidth - 1)).Y + 22;
         const int steps = 12;
         var funnelPoints = new PointCollection();
         for (int i = 0; i <= steps; i++)
@@ -911,7 +911,7 @@ public sealed partial class GameRenderer
         const int steps = 12;
         for (int i = 0; i <= steps; i++)
         {
-            double surfaceX = Math.Clamp(x - 45 + 90.0 * i / steps, 1, GameEngine.Width - 1);
+            double surfaceX = Math.Clamp(x - 45 + 90.0 * i / steps, 1, Planet.WorldWidth - 1);
             var p = planet.GroundPoint(surfaceX);
             line.Points.Add(p + planet.GroundNormal(p.X) * 3);
         }
@@ -1454,7 +1454,7 @@ public sealed partial class GameRenderer
         var craterRng = new Random(7);
         for (int i = 0; i < 16; i++)
         {
-            double x = -300 + craterRng.NextDouble() * (GameEngine.Width + 2 * 300);
+            double x = -300 + craterRng.NextDouble() * (Planet.WorldWidth + 2 * 300);
             AddCrater(planet.SurfacePoint(x), 10 + craterRng.NextDouble() * 25);
         }
 
@@ -1638,7 +1638,7 @@ public sealed partial class GameRenderer
     {
         // Clusters of boulders, loose stones, and rubble at each outcrop's foot.
         var rng = new Random(_rng.Next());
-        double Spot() => -150 + rng.NextDouble() * (GameEngine.Width + 300);
+        double Spot() => -150 + rng.NextDouble() * (Planet.WorldWidth + 300);
         for (int i = 0; i < 12; i++)
         {
             double x = Spot();
@@ -1666,7 +1666,7 @@ public sealed partial class GameRenderer
     private void AddRock(Random rng, double x, double size)
     {
         var planet = _game.Planet;
-        var ground = planet.SurfacePoint(Math.Clamp(x, -380, GameEngine.Width + 380));
+        var ground = planet.SurfacePoint(Math.Clamp(x, -380, Planet.WorldWidth + 380));
         var normal = planet.NormalAt(ground);
         int n = 6 + rng.Next(4);
         double sink = 0.55 + rng.NextDouble() * 0.35;
@@ -1734,7 +1734,7 @@ public sealed partial class GameRenderer
         var shadow = Darken(_theme.SurfaceMid);
         for (int i = 0; i < 320; i++)
         {
-            var at = planet.SurfacePoint(-380 + rng.NextDouble() * (GameEngine.Width + 2 * 380));
+            var at = planet.SurfacePoint(-380 + rng.NextDouble() * (Planet.WorldWidth + 2 * 380));
             var pixel = at - planet.NormalAt(at)
                 * (3 + Math.Pow(rng.NextDouble(), 2) * 50);
             double length = 1.5 + rng.NextDouble() * 3;

@@ -48,7 +48,7 @@ public sealed record Achievement(
     ];
 
     // A win counts only for the left player, and only against the computer.
-    private static bool Won(MatchResult m) => m.Outcome == Sides.Left && !m.TwoPlayer;
+    private static bool Won(MatchResult m) => m.Outcome == MatchOutcome.Win && !m.TwoPlayer;
 
     private const double BullseyeDamage = 35;
     private const double HeavyHitDamage = 50;
