@@ -35,8 +35,46 @@ public sealed class GameSounds
             p.IsComputer ? 0.3 : 0.4, p.IsComputer ? 0.8 : 1, PanAt(p.Base));
     }
 
+    /// <summary>Once a frame: plays what has changed since the last one, and remembers it.</summary>
+    public void Update()
+    {
+        foreach (Player p in _game.Players)
+        {
+            if (p.IsLoaded && !_loaded[p])
+                _board.Play(Sound.Reloaded, p.IsComputer ? 0.25 : 0.35, Vary(0.04), PanAt(p.Base));
+            _loaded[p] = p.IsLoaded;
+        }
+
+        var asteroids = _game.Asteroids;
+        for (int i = _asteroidCount; i < asteroids.Count; i++)
+            _board.Play(Sound.AsteroidFall, 0.5, Vary(0.06), PanAt(asteroids[i].Target));
+        _asteroidCount = asteroids.Count;
+
+        bool brewing = _game.StormCountdown != null;
+        if (brewing && !_stormBrewing) _board.Play(Sound.StormBrewing, 0.6, Vary(0.03), PanAt(_game.Summit));
+        _stormBrewing = brewing;
+
+        bool windstorm = _game.WindstormLeft != null;
+        if (windstorm && !_windstorm)
+            _board.Play(Sound.Windstorm, 0.5, Vary(0.02), PanAt(new Point(_game.Tornado?.X ?? 600, 0)));
+        _windstorm = windstorm;
+
+        var vent = _game.Vent;
+        if (vent?.Phase == VentPhase.Erupting && _ventPhase != VentPhase.Erupting)
+            _board.Play(Sound.Eruption, 0.6, Vary(0.04), PanAt(_game.Planet.SurfacePoint(vent.X)));
+        _ventPhase = vent?.Phase;
+
+        if (_game.Phase == GamePhase.GameOver && _phase != GamePhase.GameOver)
+        {
+            var winner = _game.Winner;
+            bool won = winner != null && (_game.TwoPlayer || !winner.IsComputer);
+            _board.Play(won ? Sound.Victory : Sound.Defeat, 0.6, 1, winner == null ? 0 : PanAt(winner.Base));
+        }
+        _phase = _game.Phase;
+    }
+
     private void OnShotFired(Shell shell) =>
-        _board.Play(shell.IsHeavy ? Sound.HeavyShot : Sound.Shot, 0.55, Vary(0.05), PanAt(shell.Position));
+        _board.Play(shell.IsHeavy ? Sound.HeavyFire : Sound.Fire, 0.55, Vary(0.05), PanAt(shell.Position));
 
     private void OnImpact(Point at, double radius) =>
         _board.Play(Sound.Explosion, Math.Clamp(0.4 + 0.3 * (radius / 60), 0.4, 0.85),
