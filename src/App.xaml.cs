@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MartianMortars;
+
+/// <summary>The game's application: it starts the main window.</summary>
+public partial class App : Application
+{
+}
