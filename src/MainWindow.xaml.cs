@@ -62,6 +62,7 @@ public partial class MainWindow : Window
         _updates.Start();
         // The title menu shows over a world that waits for a match.
         Stage(new GameMode());
+        _board.Music.Play(MusicThemes.Title);
         ShowMenu();
         CompositionTarget.Rendering += OnFrame;
     }
@@ -213,7 +214,7 @@ public partial class MainWindow : Window
                 _board.SaveSettings();
                 return;
             case Key.T:
-                Controls.Visibility = Controls.IsVisible ? Visibility.Collapsed : Visibility.Visible;
+                OnScreenControls.Visibility = OnScreenControls.IsVisible ? Visibility.Collapsed : Visibility.Visible;
                 return;
             case Key.F1:
                 if (Help.IsVisible) ShowMenu();
