@@ -255,17 +255,23 @@ public partial class MainWindow : Window
         {
             var actions = ActionsOf(i);
             var p = _game.Players[i];
-            bool left = _settings.Keys.IsHeld(actions[0]), right = _settings.Keys.IsHeld(actions[1]);
-            if (left != right)
-            {
-                _game.SetWalkTarget(p, left ? p.MinX : p.MaxX);
-                _keyWalking[i] = true;
-            }
-            else if (_keyWalking[i])
-            {
-                _game.StopWalking(p);
-                _keyWalking[i] = false;
-            }
+            int direction = (_settings.Keys.IsHeld(actions[0]) ? -1 : 0) + (_settings.Keys.IsHeld(actions[1]) ? 1 : 0);
+            HoldWalk(p, direction, ref _keyWalking[i]);
+        }
+    }
+
+    /// <summary>Walks <paramref name="p"/> that way while a direction is held, and stops it once let go.</summary>
+    private void HoldWalk(Player p, int direction, ref bool walking)
+    {
+        if (direction != 0)
+        {
+            _game.SetWalkTarget(p, direction < 0 ? p.MinX : p.MaxX);
+            walking = true;
+        }
+        else if (walking)
+        {
+            _game.StopWalking(p);
+            walking = false;
         }
     }
 
@@ -355,16 +361,7 @@ public partial class MainWindow : Window
 
             var p = _game.Players[slot];
             int walk = pad.LeftX < -StickWalk || pad.DpadLeft ? -1 : pad.LeftX > StickWalk || pad.DpadRight ? 1 : 0;
-            if (walk != 0)
-            {
-                _game.SetWalkTarget(p, walk < 0 ? p.MinX : p.MaxX);
-                _padWalking[slot] = true;
-            }
-            else if (_padWalking[slot])
-            {
-                _game.StopWalking(p);
-                _padWalking[slot] = false;
-            }
+            HoldWalk(p, walk, ref _padWalking[slot]);
 
             double power = pad.RightY + (pad.DpadUp ? 1 : 0) - (pad.DpadDown ? 1 : 0);
             if (pad.RightX != 0 || power != 0)
@@ -595,7 +592,10 @@ public partial class MainWindow : Window
         UpdateLink.NavigateUri = new Uri(_updates.PageUrl);
     }
 
-    private void OnOpenLink(object sender, RequestNavigateEventArgs e)
+    private void OnOpenLink(object sender, RequestNavigateEventArgs e) => OpenLink(e);
+
+    /// <summary>Opens a link in the browser.</summary>
+    internal static void OpenLink(RequestNavigateEventArgs e)
     {
         Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
         e.Handled = true;

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
@@ -171,11 +170,7 @@ public partial class SettingsWindow : Window
         UpdateLink.NavigateUri = new Uri(u.PageUrl);
     }
 
-    private void OnOpenLink(object sender, RequestNavigateEventArgs e)
-    {
-        Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
-        e.Handled = true;
-    }
+    private void OnOpenLink(object sender, RequestNavigateEventArgs e) => MainWindow.OpenLink(e);
 
     private void OnClosed(object? sender, EventArgs e) => _updates.Changed -= ShowUpdates;
 }
