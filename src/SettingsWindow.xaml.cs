@@ -54,6 +54,7 @@ public partial class SettingsWindow : Window
         board.SaveSettings();
     }
 
+    /// <summary>Hooked to Click, which only the player raises: the constructor setting IsChecked doesn't reach it.</summary>
     private void OnDisplayChanged(object sender, RoutedEventArgs e)
     {
         _settings.Colours = BlueYellow.IsChecked == true ? PlayerColours.BlueYellow : PlayerColours.GreenPurple;
