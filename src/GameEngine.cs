@@ -41,7 +41,7 @@ public sealed class GameEngine
     public const double AsteroidMaxDamage = 25;
 
     /// <summary>Warning time before a rock falls, in seconds.</summary>
-    public const double AsteroidWarningTime = 2.0d;
+    public const double AsteroidWarningTime = 2.0;
 
     /// <summary>How far from the pivot a click counts as full power.</summary>
     public const double AimReach = 350;
@@ -49,8 +49,8 @@ public sealed class GameEngine
     /// <summary>Walking speed, in play-area units per second.</summary>
     public const double WalkSpeed = 70;
 
-    private const double OwnerGraceTime = 0.3d;
-    private const double EndingTime = 1.5d;
+    private const double OwnerGraceTime = 0.3;
+    private const double EndingTime = 1.5;
 
     /// <summary>Pause between meteoroids, in seconds.</summary>
     private const double MinAsteroidGap = 4, MaxAsteroidGap = 8;
@@ -66,7 +66,7 @@ public sealed class GameEngine
     // ---- storms ------------------------------------------------------------
 
     /// <summary>The gap between the storm warning and the strike itself, in seconds.</summary>
-    public const double StormWarningTime = 2.5d;
+    public const double StormWarningTime = 2.5;
 
     /// <summary>How far from the middle of the play area lightning reaches.</summary>
     public const double LightningReach = 280;
@@ -156,8 +156,8 @@ public sealed class GameEngine
         Planet = new Planet(_rng);
         Players = new[]
         {
-            new Player(twoPlayer ? "Player 1" : "You", isComputer: false, facing: +1, Planet, 150),
-            new Player(twoPlayer ? "Player 2" : cpu.Name, isComputer: !twoPlayer, facing: -1, Planet, 1050),
+            new Player(twoPlayer ? "Player 1" : "You", isComputer: false, facing: +1, Planet, Planet.StartInset),
+            new Player(twoPlayer ? "Player 2" : cpu.Name, isComputer: !twoPlayer, facing: -1, Planet, Planet.WorldWidth - Planet.StartInset),
         };
         Wind = _windTarget = RollWind();
         _nextWindShiftIn = Between(MinWindHold, MaxWindHold);
@@ -204,7 +204,7 @@ public sealed class GameEngine
 
     /// <summary>Lightning damage at the given x.</summary>
     public static double LightningDamageAt(double x) =>
-        LightningMaxDamage * Math.Max(0, 1 - Math.Abs(x - 600) / LightningReach);
+        LightningMaxDamage * Math.Max(0, 1 - Math.Abs(x - Planet.WorldWidth / 2) / LightningReach);
 
     /// <summary>Winner, set once the phase reaches <see cref="GamePhase.GameOver"/>; null if nobody is left standing.</summary>
     public Player? Winner { get; private set; }
@@ -544,7 +544,7 @@ public sealed class GameEngine
                 hit = shell.Position;
             }
             else if (Players.Any(p => p.IsAlive && (p != shell.Owner || shell.Age > OwnerGraceTime)
-                                      && (shell.Position - p.HitCenter).Length <= PowerUpShotRadius))
+                                      && (shell.Position - p.HitCenter).Length <= Player.HitRadius))
             {
                 hit = shell.Position;
             }
@@ -667,8 +667,7 @@ public sealed class GameEngine
                 double x = Math.Clamp(_rng.NextDouble() < VentHomingChance
                     ? Players[_rng.Next(Players.Count)].X + (_rng.NextDouble() * 2 - 1) * VentHomingSpread
                     : Between(80, 1120), 60, 1140);
-                double clear = AsteroidBlastRadius;
-                if (Planet.Outcrops.Any(o => x > o.Left - clear && x < o.Right + clear)) return;
+                if (Planet.Outcrops.Any(o => x > o.Left - LavaVent.PoolRadius && x < o.Right + LavaVent.PoolRadius)) return;
                 Vent = new LavaVent(x);
             }
             return;
@@ -701,14 +700,14 @@ public sealed class GameEngine
         double heat = vent.PoolHeat;
         if (heat > 0)
         {
-            foreach (var p in Players.Where(p => p.IsAlive && Math.Abs(p.X - vent.X) < AsteroidBlastRadius))
+            foreach (var p in Players.Where(p => p.IsAlive && Math.Abs(p.X - vent.X) < LavaVent.PoolRadius))
             {
                 double scale = vent.Phase == VentPhase.Cooling ? heat * heat : heat;
                 double burn = LavaPoolBurnRate * scale * dt;
                 p.TakeDamage(burn);
                 _burnPending[p] = _burnPending.GetValueOrDefault(p) + burn;
             }
-            _powerUps.RemoveAll(u => u.Landed && Math.Abs(u.Position.X - vent.X) < AsteroidBlastRadius);
+            _powerUps.RemoveAll(u => u.Landed && Math.Abs(u.Position.X - vent.X) < LavaVent.PoolRadius);
         }
 
         _burnReportIn -= dt;
@@ -729,10 +728,10 @@ public sealed class GameEngine
             l.Step(Planet, Wind);
 
             // A dome stops a blob where it lands; an open player takes it.
-            bool dipHit = DomeEntered(from, l.Position) != null;
-            var struck = Players.FirstOrDefault(p => p.IsAlive && (l.Position - p.HitCenter).Length <= PowerUpShotRadius);
+            bool domeHit = DomeEntered(from, l.Position) != null;
+            var struck = Players.FirstOrDefault(p => p.IsAlive && (l.Position - p.HitCenter).Length <= Player.HitRadius);
             bool onRock = Planet.Contains(l.Position);
-            if (!dipHit && struck == null && !onRock)
+            if (!domeHit && struck == null && !onRock)
             {
                 if (!Planet.IsInPlayArea(l.Position)) _lavaBlobs.RemoveAt(i);
                 continue;
@@ -741,7 +740,7 @@ public sealed class GameEngine
             var at = onRock ? Planet.ImpactPoint(l.Position) : l.Position;
             _lavaBlobs.RemoveAt(i);
             LavaSplat?.Invoke(at);
-            if (dipHit) continue;
+            if (domeHit) continue;
 
             foreach (var p in Players.Where(p => p.IsAlive))
                 if (p == struck || (onRock && (at - p.Base).Length < LavaSplashRadius && !p.HasDome))
@@ -793,7 +792,7 @@ public sealed class GameEngine
             var from = asteroid.Position;
             bool done = asteroid.Step(PhysicsStep);
             var dome = DomeEntered(from, asteroid.Position);
-            bool hitPlayer = Players.Any(p => p.IsAlive && (asteroid.Position - p.HitCenter).Length <= PowerUpShotRadius);
+            bool hitPlayer = Players.Any(p => p.IsAlive && (asteroid.Position - p.HitCenter).Length <= Player.HitRadius);
             bool grounded = done || Planet.Contains(asteroid.Position);
             if (dome == null && !hitPlayer && !grounded) continue;
 
