@@ -13,6 +13,7 @@ public sealed class Tornado
     const double Lift = 90;    // peak upward pull, at the foot
     const double Swirl = 110;  // peak sideways pull, at the foot
     const double Speed = 45;   // how fast it wanders, x per s
+    const double TurnChance = 0.15; // how likely it changes its mind, per s
     /// <summary>How quickly the funnel widens with height.</summary>
     public const double Flare = 0.15;
 
@@ -28,18 +29,18 @@ public sealed class Tornado
         X += Direction * Speed * dt;
         // It turns when it walks off either end of its range, or by an occasional change of mind.
         const double near = 60, far = 1140;
-        if (X < near || X > far || rng.NextDouble() < Flare * dt)
+        if (X < near || X > far || rng.NextDouble() < TurnChance * dt)
             Direction = X < near ? 1 : X > far ? -1 : -Direction;
     }
 
     /// <summary>How firmly it holds a point, 0..1 - for drawing dust and such.</summary>
     public double Grip(Planet planet, Point p)
     {
-        var (ox, oy) = (X, planet.SurfacePoint(Math.Clamp(X, 1, 1199)).Y + Sink);
-        double up = oy - p.Y;
+        double footY = planet.SurfacePoint(Math.Clamp(X, 1, Planet.WorldWidth - 1)).Y + Sink;
+        double up = footY - p.Y;
         if (up is < -10 or > Height) return 0;
         double radius = Radius + Math.Max(0, up) * Flare; // it flares the higher it climbs
-        double dx = Math.Abs(p.X - ox);
+        double dx = Math.Abs(p.X - X);
         return dx < radius ? 1 - dx / radius : 0;
     }
 
@@ -48,6 +49,6 @@ public sealed class Tornado
     {
         double grip = Grip(planet, p);
         if (grip <= 0) return default;
-        return new Vector((((p.X >= X ? 1 : -1) * 0.6 + Direction) * Swirl * grip), -Lift * grip);
+        return new Vector(((p.X >= X ? 1 : -1) * 0.6 + Direction) * Swirl * grip, -Lift * grip);
     }
 }
