@@ -56,7 +56,7 @@ public sealed class GameSounds
 
         bool windstorm = _game.WindstormLeft != null;
         if (windstorm && !_windstorm)
-            _board.Play(Sound.Windstorm, 0.5, Vary(0.02), PanAt(new Point(_game.Tornado?.X ?? 600, 0)));
+            _board.Play(Sound.Windstorm, 0.5, Vary(0.02), PanAt(new Point(_game.Tornado?.X ?? Planet.WorldWidth / 2, 0)));
         _windstorm = windstorm;
 
         var vent = _game.Vent;
@@ -77,12 +77,12 @@ public sealed class GameSounds
         _board.Play(shell.IsHeavy ? Sound.HeavyFire : Sound.Fire, 0.55, Vary(0.05), PanAt(shell.Position));
 
     private void OnImpact(Point at, double radius) =>
-        _board.Play(Sound.Explosion, Math.Clamp(0.4 + 0.3 * (radius / 60), 0.4, 0.85),
-            Vary(0.05) / Math.Sqrt(radius / 60), PanAt(at));
+        _board.Play(Sound.Explosion, Math.Clamp(0.4 + 0.3 * (radius / GameEngine.BlastRadius), 0.4, 0.85),
+            Vary(0.05) / Math.Sqrt(radius / GameEngine.BlastRadius), PanAt(at));
 
     /// <summary>A slightly different pitch each time, so the same sound played twice running
     /// doesn't sound like it stuck and was heard twice.</summary>
     private double Vary(double spread) => 1 + (_rng.NextDouble() * 2 - 1) * spread;
 
-    private static double PanAt(Point at) => Math.Clamp(at.X / 1200 * 2 - 1, -1, 1) * 0.7;
+    private static double PanAt(Point at) => Math.Clamp(at.X / Planet.WorldWidth * 2 - 1, -1, 1) * 0.7;
 }

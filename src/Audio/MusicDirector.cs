@@ -39,8 +39,8 @@ public sealed class MusicDirector
         bool hazard = _game.Asteroids.Count > 0 || _game.AsteroidForecast.Count > 0
             || _game.StormCountdown != null || _game.WindstormWarning != null
             || _game.WindstormLeft != null || _game.Tornado != null || _game.Vent != null;
-        float humanDanger = 1f - (float)(_game.Players.Where(p => !p.IsComputer).Min(p => p.Health) / 100);
-        float closing = 1f - (float)(_game.Players.Min(p => p.Health) / 100);
+        float humanDanger = 1f - (float)(_game.Players.Where(p => !p.IsComputer).Min(p => p.Health) / Player.MaxHealth);
+        float closing = 1f - (float)(_game.Players.Min(p => p.Health) / Player.MaxHealth);
         return MatchBase + (hazard ? HazardShare : 0f) + humanDanger * DangerShare + closing * ClosingShare;
     }
 }
