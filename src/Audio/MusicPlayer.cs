@@ -16,7 +16,7 @@ public sealed class MusicPlayer : ISampleProvider
 {
     public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(Rate, 2);
     public void Play(MusicTheme theme) => _wanted = theme;
-    public MusicTheme Wanted => _wanted;
+    public MusicTheme? Wanted => _wanted;
     public float Intensity
     {
         get => Volatile.Read(ref _intensityTarget);
@@ -46,8 +46,8 @@ public sealed class MusicPlayer : ISampleProvider
     int _lastBar = -1;
     uint _noise = 0x9E3779B9u;
 
-    MusicTheme _theme;
-    volatile MusicTheme _wanted;
+    MusicTheme? _theme;
+    volatile MusicTheme? _wanted;
     float _fade;
     float _intensity, _intensityTarget;
     double _toNextStep;
@@ -103,7 +103,7 @@ public sealed class MusicPlayer : ISampleProvider
         return frames * 2;
     }
 
-    void Start(MusicTheme theme)
+    void Start(MusicTheme? theme)
     {
         _theme = theme;
         _step = 0;
@@ -145,7 +145,7 @@ public sealed class MusicPlayer : ISampleProvider
         if (a != MusicTheme.Rest && arpeggio > 0.01f)
         {
             var midi = theme.Root + 12 + chord[a % 3] + 12 * (a / 3);
-            Trigger(midi, ArpLevel * arpeggio * (0.7f + 0.3f * _intensity), BassLevel, Wave.Soft, sixteenth % 2 == 0 ? -0.35f : 0.35f);
+            Trigger(midi, ArpLevel * arpeggio * (0.7f + 0.3f * _intensity), 0.22f, Wave.Soft, sixteenth % 2 == 0 ? -0.35f : 0.35f);
         }
         var b = theme.BassSteps[sixteenth % theme.BassSteps.Length];
         if (b != MusicTheme.Rest && walking > 0.01f)
@@ -230,8 +230,8 @@ public sealed class MusicPlayer : ISampleProvider
 
         // Arpeggio and melody notes feed an echo that bounces between the two
         // sides. The bass and the drums stay dry so the groove keeps its weight.
-        var shadowL = 0f;
-        var shadowR = 0f;
+        var echoSendL = 0f;
+        var echoSendR = 0f;
         for (var v = 0; v < VoiceCount; v++)
         {
             ref var o = ref _voices[v];
@@ -247,19 +247,19 @@ public sealed class MusicPlayer : ISampleProvider
                 Wave.Soft => 0.75f * MathF.Sin(MathF.Tau * o.Phase) + 0.25f * MathF.Sin(3f * MathF.Tau * o.Phase),
                 _ => MathF.Sin(MathF.Tau * o.Phase),
             };
-            var pouch = sample * o.Level * o.Attack;
-            var toLeft = pouch * (0.5f - o.Pan * 0.5f) * 1.4f;
-            var toRight = pouch * (0.5f + o.Pan * 0.5f) * 1.4f;
+            var note = sample * o.Level * o.Attack;
+            var toLeft = note * (0.5f - o.Pan * 0.5f) * 1.4f;
+            var toRight = note * (0.5f + o.Pan * 0.5f) * 1.4f;
             left += toLeft;
             right += toRight;
-            if (o.Wave != Wave.Triangle) { shadowL += toLeft; shadowR += toRight; }
+            if (o.Wave != Wave.Triangle) { echoSendL += toLeft; echoSendR += toRight; }
         }
-        var heard = _echoL[_echoAt];
+        var heardLeft = _echoL[_echoAt];
         var heardRight = _echoR[_echoAt];
-        _echoL[_echoAt] = shadowL + heardRight * EchoFeedback;
-        _echoR[_echoAt] = shadowR + heard * EchoFeedback;
+        _echoL[_echoAt] = echoSendL + heardRight * EchoFeedback;
+        _echoR[_echoAt] = echoSendR + heardLeft * EchoFeedback;
         _echoAt = (_echoAt + 1) % _echoLength;
-        left += heard * EchoMix;
+        left += heardLeft * EchoMix;
         right += heardRight * EchoMix;
 
         if (_kickLevel > 0.0005f)
