@@ -30,13 +30,13 @@ public sealed class UpdateCheck
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
-    /// <summary>Where the newest filing is.</summary>
+    /// <summary>Where the version file is.</summary>
     private readonly string _versionUrl;
 
     public Status State { get; private set; }
 
     /// <summary>The newest version that was found.</summary>
-    public Version Newest { get; private set; }
+    public Version? Newest { get; private set; }
 
     /// <summary>Where to point gamers when there's a newer one; the product page until the file names another.</summary>
     public string PageUrl { get; private set; } = DownloadUrl;
@@ -118,7 +118,7 @@ public sealed class UpdateCheck
             // "couldn't reach it", in whatever form the wire offers it. We say WHAT happened,
             // so the gamer and whoever reads the log after know what's wrong.
             AppLog.Warn($"Update check failed: {exc.GetType().Name}: {exc.Message}");
-            Problem = exc is TaskCanceledException ? "updates.example didn't answer in time" : exc.Message.TrimEnd('.');
+            Problem = exc is TaskCanceledException ? $"{SiteHost} didn't answer in time" : exc.Message.TrimEnd('.');
             CheckedAt = DateTime.Now;
             Set(Status.Unknown);
         }
