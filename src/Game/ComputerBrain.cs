@@ -76,7 +76,7 @@ public sealed class ComputerBrain
     static bool Wants(Player self, PowerUpKind kind) => kind switch
     {
         PowerUpKind.Repair => self.Health < 90,
-        PowerUpKind.Dome => self.DomeHitsLeft < 2,
+        PowerUpKind.Dome => self.DomeHitsLeft < Player.DomeStrength,
         _ => true,
     };
 
@@ -84,7 +84,7 @@ public sealed class ComputerBrain
     public bool Update(GameEngine game, Player self, Player enemy, double dt)
     {
         _impactAge += dt;
-        if (_impactAge > ImpactMemory) _lastEnemyImpact = default;
+        if (_impactAge > ImpactMemory) _lastEnemyImpact = null;
         TrackIncoming(game, enemy);
         _rethinkIn -= dt;
         if (_rethinkIn <= 0)
@@ -103,9 +103,9 @@ public sealed class ComputerBrain
 
         // If the enemy has not moved much and the wind is much about the
         // same, there is no reason to redo the angle and charge work.
-        bool movedReason = Math.Abs(enemy.X - _plannedTargetX) > ReplanTargetMove ||
-                           Math.Abs(game.Wind - _plannedWind) > ReplanWindShift;
-        if (!_planned || movedReason)
+        bool shifted = Math.Abs(enemy.X - _plannedTargetX) > ReplanTargetMove ||
+                       Math.Abs(game.Wind - _plannedWind) > ReplanWindShift;
+        if (!_planned || shifted)
         {
             if (!_planned) _timer = 0;
             PlanShot(game.Planet, self, enemy, game.Wind);
@@ -257,7 +257,7 @@ public sealed class ComputerBrain
 
         double error = Math.Max(_cpu.MinError, _cpu.StartError - _plannedExperience * _cpu.ErrorDecay)
                        + _cpu.WindError * Math.Abs(wind) / Math.Max(1, planet.MaxWind);
-        _targetPower = Math.Clamp(bestPower + NextGaussian() * error, 10, 100);
+        _targetPower = Math.Clamp(bestPower + NextGaussian() * error, Player.MinPower, Player.MaxPower);
     }
 
     /// <returns>The best power at this elevation and how far from the target's base it lands.</returns>
@@ -267,7 +267,7 @@ public sealed class ComputerBrain
         double bestPower = self.Power, bestMiss = double.MaxValue;
         void Scan(double from, double to, double step)
         {
-            for (double power = Math.Max(10, from); power <= Math.Min(100, to); power += step)
+            for (double power = Math.Max(Player.MinPower, from); power <= Math.Min(Player.MaxPower, to); power += step)
             {
                 Point? impact = Ballistics.PredictImpact(planet, self.MuzzlePoint(elevation),
                     self.LaunchVelocity(elevation, power), wind, 30);
@@ -276,7 +276,7 @@ public sealed class ComputerBrain
                 if (miss < bestMiss) { bestMiss = miss; bestPower = power; }
             }
         }
-        Scan(10, 100, 2);
+        Scan(Player.MinPower, Player.MaxPower, 2);
         if (bestMiss < double.MaxValue) Scan(bestPower - 2, bestPower + 2, 0.5);
         return (bestPower, bestMiss);
     }
