@@ -23,9 +23,7 @@ public static class Ballistics
         bool launched = false;
         for (double t = 0; t < maxSeconds; t += StepSeconds)
         {
-            var (nextPosition, nextVelocity) = Step(position, velocityNow, planet, wind, StepSeconds);
-            position = nextPosition;
-            velocityNow = nextVelocity;
+            (position, velocityNow) = Step(position, velocityNow, planet, wind, StepSeconds);
 
             bool over = planet.Contains(position);
             if (over && launched)
