@@ -112,11 +112,11 @@ public sealed class PlayerRecord
         }
 
         // Honours are checked after every match, two-player ones included.
-        List<Achievement> new_ = Achievement.All
+        List<Achievement> earned = Achievement.All
             .Where(a => !Achievements.Contains(a.Id) && a.Earned(m, this)).ToList();
-        Achievements.AddRange(new_.Select(a => a.Id));
+        Achievements.AddRange(earned.Select(a => a.Id));
         Save();
-        return new_;
+        return earned;
     }
 
     private void RecordRivalBeaten(int rival, double health)
