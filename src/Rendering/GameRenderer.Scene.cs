@@ -5,8 +5,6 @@ using System.Windows.Shapes;
 using MartianMortars.Game;
 
 namespace MartianMortars.Rendering;
-using Point = System.Windows.Point;
-using Polygon = System.Windows.Shapes.Polygon;
 
 /// <summary>Builds the scene once, in the order it is drawn, and joins each handler to its event.</summary>
 public sealed partial class GameRenderer

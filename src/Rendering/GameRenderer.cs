@@ -6,9 +6,6 @@ using System.Windows.Shapes;
 using MartianMortars.Game;
 
 namespace MartianMortars.Rendering;
-using Point = System.Windows.Point;
-using Vector = System.Windows.Vector;
-using Polygon = System.Windows.Shapes.Polygon;
 
 /// <summary>
 /// Renders the game world onto a WPF canvas.
@@ -48,7 +45,7 @@ public sealed partial class GameRenderer
     }
 
     private readonly Canvas _canvas, _craters, _rockLayer, _rockScars;
-    private readonly MartianMortars.Game.GameEngine _game;
+    private readonly GameEngine _game;
     private readonly WorldTheme _theme;
     private readonly Random _rng;
     private readonly TranslateTransform _shake;
@@ -130,7 +127,7 @@ public sealed partial class GameRenderer
     private void BuildStormClouds()
     {
         var rng = new Random(5);
-        double cx = 600;
+        double cx = Planet.WorldWidth / 2;
         _stormClouds.Opacity = 0;
         _stormGlow.Width = 220;
         _stormGlow.Height = 70;
@@ -166,8 +163,8 @@ public sealed partial class GameRenderer
     private Polyline BuildStormZone()
     {
         var planet = _game.Planet;
-        double centre = 600;
-        double half = 280;
+        double centre = Planet.WorldWidth / 2;
+        double half = GameEngine.LightningReach;
         const int steps = 40;
         var line = new Polyline { Points = new PointCollection(), StrokeThickness = 9, StrokeDashArray = [1, 0.6] };
         line.Stroke = new LinearGradientBrush(
@@ -193,7 +190,7 @@ public sealed partial class GameRenderer
     {
         if (_game.StormCountdown is { } remaining)
         {
-            double strength = 1 - remaining / 2.5;
+            double strength = 1 - remaining / GameEngine.StormWarningTime;
             _stormClouds.Opacity = Math.Min(0.95, strength * 2);
             // Lightning flickers inside the cloud bank.
             _stormGlow.Opacity = _rng.NextDouble() < 0.08 + strength * 0.25 ? 0.4 + strength * 0.6 : 0.05;
@@ -208,7 +205,7 @@ public sealed partial class GameRenderer
         }
     }
 
-    private void OnLightningStruck(Point at, IReadOnlyList<(Player Player, double Range)> hurt)
+    private void OnLightningStruck(Point at, IReadOnlyList<(Player Player, double Damage)> hurt)
     {
         // A jagged stroke from the cloud bank down to the surface, with a couple of
         // short forks, a branch from the strike to each martian it hurt, and a
@@ -318,7 +315,7 @@ public sealed partial class GameRenderer
             v.Glow.Opacity = 0.35 + 0.25 * Math.Sin(time * 5 + v.Phase);
 
             // The last few seconds of a missed box blink, to warn it's going.
-            double remaining = 12 - u.GroundTime;
+            double remaining = PowerUp.GroundLifetime - u.GroundTime;
             v.Root.Opacity = u.Landed && remaining < 3 && Math.Sin(time * 14) < 0
                 ? 0.35 : 1;
         }
@@ -346,10 +343,10 @@ public sealed partial class GameRenderer
             Fill = new SolidColorBrush(Color.FromArgb(208, 244, 236, 224)),
             Stroke = new SolidColorBrush(tint), StrokeThickness = 1.2,
         });
-        foreach (var (sx, sy) in new[] { (-21.0, -7.0), (0.0, 0.0), (21.0, 7.0) })
+        foreach (var (topX, bottomX) in new[] { (-21.0, -7.0), (0.0, 0.0), (21.0, 7.0) })
             chute.Children.Add(new Line
             {
-                X1 = sx, Y1 = -44, X2 = sy, Y2 = -20,
+                X1 = topX, Y1 = -44, X2 = bottomX, Y2 = -20,
                 Stroke = new SolidColorBrush(Color.FromArgb(160, 255, 255, 255)), StrokeThickness = 0.8
             });
 
@@ -394,10 +391,10 @@ public sealed partial class GameRenderer
         var (glyph, color, _) = Describe(kind);
         string text = kind switch
         {
-            PowerUpKind.Repair => $"{glyph} +{30.0:0} HP",
+            PowerUpKind.Repair => $"{glyph} +{Player.RepairAmount:0} HP",
             PowerUpKind.Dome => $"{glyph} DOME RESTORED",
             PowerUpKind.RapidFire => $"{glyph} RAPID FIRE!",
-            _ => $"{glyph} HEAVY SHELLS ×{2}",
+            _ => $"{glyph} HEAVY SHELLS ×{Player.HeavyShellCount}",
         };
         FloatText(player, text, color, 18);
     }
@@ -465,14 +462,14 @@ public sealed partial class GameRenderer
         }
         _shownPhase = vent.Phase;
         UpdateMagma(vent, time);
-        var pivot = _game.Planet.SurfacePoint(vent.X);
+        var mouth = _game.Planet.SurfacePoint(vent.X);
         double breathe = 0.85 + 0.15 * Math.Sin(time * 11) * Math.Sin(time * 7.3);
 
         double heat;
         switch (vent.Phase)
         {
             case VentPhase.Creeping:
-                double grown = vent.PhaseTime / 3;
+                double grown = vent.PhaseTime / LavaVent.CreepTime;
                 _lavaCrust.Opacity = Math.Min(1, 0.5 + grown) * breathe;
                 _lavaGlow.Opacity = Math.Min(1, grown * 1.3) * breathe;
                 _ventHalo!.RenderTransform = new ScaleTransform(0.4 + 0.6 * grown, 0.4 + 0.6 * grown,
@@ -506,12 +503,12 @@ public sealed partial class GameRenderer
             });
 
         _steamOwed += heat * dt;
-        var normal = _game.Planet.NormalAt(pivot);
+        var normal = _game.Planet.NormalAt(mouth);
         var tangent = new Vector(-normal.Y, normal.X);
         while (_steamOwed >= 1)
         {
             double along = vent.Phase == VentPhase.Creeping ? 18 : 45;
-            var at = pivot + tangent * ((_rng.NextDouble() * 2 - 1) * along) - normal * 2;
+            var at = mouth + tangent * ((_rng.NextDouble() * 2 - 1) * along) - normal * 2;
             SpawnSteam(at, 12 + _rng.NextDouble() * (vent.Phase == VentPhase.Erupting ? 20 : 10),
                 1.2 + _rng.NextDouble() * 0.8);
             _steamOwed -= 1;
@@ -523,14 +520,14 @@ public sealed partial class GameRenderer
         _lavaCrust.Children.Clear();
         _lavaGlow.Children.Clear();
         var planet = _game.Planet;
-        var pivot = planet.SurfacePoint(vent.X);
-        var normal = planet.NormalAt(pivot);
+        var mouth = planet.SurfacePoint(vent.X);
+        var normal = planet.NormalAt(mouth);
         // Everything at the mouth is tilted to stand upright on the curve.
         double tilt = Math.Atan2(normal.X, -normal.Y) * 180 / Math.PI;
         _ventPool = new Ellipse { Width = 90, Height = 22, Opacity = 0 };
         _ventPool.RenderTransform = new RotateTransform(tilt, 45, 11);
-        Canvas.SetLeft(_ventPool, pivot.X - 45);
-        Canvas.SetTop(_ventPool, pivot.Y - 9);
+        Canvas.SetLeft(_ventPool, mouth.X - 45);
+        Canvas.SetTop(_ventPool, mouth.Y - 9);
         _lavaCrust.Children.Add(_ventPool);
 
         var rng = new Random((int)vent.X);
@@ -539,10 +536,10 @@ public sealed partial class GameRenderer
             double heading = ((i < 4
                 ? (i % 2 == 0 ? 0 : 180)
                 : 60 + rng.NextDouble() * 60) + (rng.NextDouble() - 0.5) * 30) * Math.PI / 180;
-            var cos = new Vector(Math.Cos(heading), Math.Sin(heading));
-            var along = new Vector(-normal.Y, normal.X) * cos.X - normal * cos.Y;
-            var points = new PointCollection { pivot };
-            var at = pivot;
+            var direction = new Vector(Math.Cos(heading), Math.Sin(heading));
+            var along = new Vector(-normal.Y, normal.X) * direction.X - normal * direction.Y;
+            var points = new PointCollection { mouth };
+            var at = mouth;
             int segments = 4 + rng.Next(4);
             for (int seg = 0; seg < segments; seg++)
             {
@@ -567,8 +564,8 @@ public sealed partial class GameRenderer
             });
         }
 
-        BuildMagmaConduit(pivot, tilt);
-        BuildFountain(pivot, tilt);
+        BuildMagmaConduit(mouth, tilt);
+        BuildFountain(mouth, tilt);
         _ventHalo = new Ellipse
         {
             Width = 150,
@@ -577,8 +574,8 @@ public sealed partial class GameRenderer
                 Color.FromArgb(144, LavaOrange.R, LavaOrange.G, LavaOrange.B),
                 Color.FromArgb(0, LavaRed.R, LavaRed.G, LavaRed.B)),
         };
-        Canvas.SetLeft(_ventHalo, pivot.X - 75);
-        Canvas.SetTop(_ventHalo, pivot.Y - 50);
+        Canvas.SetLeft(_ventHalo, mouth.X - 75);
+        Canvas.SetTop(_ventHalo, mouth.Y - 50);
         _lavaGlow.Children.Add(_ventHalo);
         _lavaCrust.Opacity = _lavaGlow.Opacity = 0;
     }
@@ -600,7 +597,7 @@ public sealed partial class GameRenderer
             {
                 new(LavaOrange, 0),
                 new(Color.FromArgb(224, LavaRed.R, LavaRed.G, LavaRed.B), 0.5),
-                new(Color.FromArgb(0, (byte)96, 8, 4), 1)
+                new(Color.FromArgb(0, 96, 8, 4), 1)
             })
         };
         Canvas.SetLeft(pit, -60);
@@ -679,7 +676,7 @@ public sealed partial class GameRenderer
         // The shaft fills up from beneath as the creep grows; the eruption
         // forces it all the way up out of the mouth.
         double rise = vent.Phase == VentPhase.Creeping
-            ? 0.15 + 0.85 * Math.Pow(vent.PhaseTime / 3, 1.4)
+            ? 0.15 + 0.85 * Math.Pow(vent.PhaseTime / LavaVent.CreepTime, 1.4)
             : 1;
         double hidden = ConduitDepth * (1 - rise);
         _conduitClip!.Rect = new Rect(-80, hidden, 160, ConduitDepth - hidden + 80);
@@ -791,7 +788,6 @@ public sealed partial class GameRenderer
     private void BuildTornado()
     {
         const int rings = 10, debris = 14;
-        const double height = 100;
         var dust = TornadoDust;
         // The funnel fades out toward its top.
         _funnel.Fill = new LinearGradientBrush(new GradientStopCollection
@@ -820,7 +816,7 @@ public sealed partial class GameRenderer
         {
             double size = 2 + _rng.NextDouble() * 3;
             var shard = new Rectangle { Width = size, Height = size, Fill = debrisBrush };
-            _tornadoDebris.Add((shard, _rng.NextDouble() * height * 0.9,
+            _tornadoDebris.Add((shard, _rng.NextDouble() * Tornado.Height * 0.9,
                 3 + _rng.NextDouble() * 4, _rng.NextDouble() * 10));
             _tornadoLayer.Children.Add(shard);
         }
@@ -829,8 +825,7 @@ public sealed partial class GameRenderer
 
     private void UpdateTornado(double time, double dt)
     {
-        const double height = 100;
-        double HalfWidth(double y) => 28 + y * 0.15;
+        double HalfWidth(double y) => Tornado.Radius + y * Tornado.Flare;
         double Wobble(double y) => Math.Sin(time * 4 + y / 60) * (4 + y / 25);
 
         var tornado = _game.Tornado;
@@ -841,30 +836,30 @@ public sealed partial class GameRenderer
             _tornadoX = tornado.X;
         if (_tornadoLayer.Opacity <= 0) return;
 
-        double baseY = _game.Planet.SurfacePoint(Math.Clamp(_tornadoX, 1, Planet.WorldWidth - 1)).Y + 22;
+        double baseY = _game.Planet.SurfacePoint(Math.Clamp(_tornadoX, 1, Planet.WorldWidth - 1)).Y + Tornado.Sink;
         const int steps = 12;
         var funnelPoints = new PointCollection();
         for (int i = 0; i <= steps; i++)
         {
-            double y = height * i / steps;
+            double y = Tornado.Height * i / steps;
             funnelPoints.Add(new Point(_tornadoX + Wobble(y) - HalfWidth(y) * 0.85, baseY - y));
         }
         for (int i = steps; i >= 0; i--)
         {
-            double y = height * i / steps;
+            double y = Tornado.Height * i / steps;
             funnelPoints.Add(new Point(_tornadoX + Wobble(y) + HalfWidth(y) * 0.85, baseY - y));
         }
         _funnel.Points = funnelPoints;
 
         for (int i = 0; i < _tornadoRings.Count; i++)
         {
-            double y = height * i / (_tornadoRings.Count - 1);
+            double y = Tornado.Height * i / (_tornadoRings.Count - 1);
             var ring = _tornadoRings[i];
             ring.Width = HalfWidth(y) * 1.8;
             ring.Height = 6 + y / 12;
             Canvas.SetLeft(ring, _tornadoX + Wobble(y) - ring.Width / 2);
             Canvas.SetTop(ring, baseY - y - ring.Height / 2);
-            ring.Opacity = (0.5 + 0.5 * Math.Sin(time * 9 + i)) * (1 - 0.8 * y / height);
+            ring.Opacity = (0.5 + 0.5 * Math.Sin(time * 9 + i)) * (1 - 0.8 * y / Tornado.Height);
         }
 
         double barrel = 1 + 0.12 * Math.Sin(time * 6);
@@ -1040,7 +1035,7 @@ public sealed partial class GameRenderer
             SetVisible(show, a.Guide, a.Reticle, a.Readout);
             if (!show) continue;
             var tip = player.Pivot + player.AimDirection(player.Elevation)
-                * (player.Power / 100.0 * 350);
+                * (player.Power / 100.0 * GameEngine.AimReach);
             a.Guide.X1 = player.Pivot.X;
             a.Guide.Y1 = player.Pivot.Y;
             a.Guide.X2 = tip.X;
@@ -1298,7 +1293,7 @@ public sealed partial class GameRenderer
         {
             double angle = Math.PI * _rng.NextDouble();
             var outward = player.Tangent * Math.Cos(angle) + player.Normal * Math.Sin(angle);
-            var start = player.Base + outward * 68;
+            var start = player.Base + outward * Player.DomeRadius;
             var end = start + outward * (30 + _rng.NextDouble() * 60) + new Vector(0, 25);
             double size = 4 + _rng.NextDouble() * 7;
             var spin = new RotateTransform(_rng.NextDouble() * 360);
@@ -1563,12 +1558,12 @@ public sealed partial class GameRenderer
         // A distant range blended toward the sky, behind a nearer, darker one.
         var rng = new Random(_rng.Next());
         var sky = _theme.SkyBottom;
-        var back = (Blend(_theme.SurfaceDark, sky, 0.6), Blend(_theme.SurfaceMid, sky, 0.68));
-        var front = (Blend(_theme.SurfaceDark, sky, 0.15), Blend(_theme.SurfaceMid, _theme.SurfaceDark, 0.3));
+        var back = (Base: Blend(_theme.SurfaceDark, sky, 0.6), Peak: Blend(_theme.SurfaceMid, sky, 0.68));
+        var front = (Base: Blend(_theme.SurfaceDark, sky, 0.15), Peak: Blend(_theme.SurfaceMid, _theme.SurfaceDark, 0.3));
         AddMountainRange(rng, sink: 12, minHeight: 28, maxHeight: 115,
-            baseColor: back.Item1, peakColor: back.Item2, octaves: 4);
+            baseColor: back.Base, peakColor: back.Peak, octaves: 4);
         AddMountainRange(rng, sink: 4, minHeight: 6, maxHeight: 55,
-            baseColor: front.Item1, peakColor: front.Item2, octaves: 5);
+            baseColor: front.Base, peakColor: front.Peak, octaves: 5);
     }
 
     private void AddMountainRange(Random rng, double sink, double minHeight, double maxHeight,
@@ -1625,8 +1620,8 @@ public sealed partial class GameRenderer
                 int seg = Math.Min((int)t, knots - 2);
                 double frac = t - seg;
                 frac = frac * frac * (3 - 2 * frac); // Smooth between control points.
-                double sine = control[seg] + (control[seg + 1] - control[seg]) * frac;
-                values[i] += amplitude * (1 - Math.Abs(2 * sine - 1)); // Valley-ridge fold.
+                double smooth = control[seg] + (control[seg + 1] - control[seg]) * frac;
+                values[i] += amplitude * (1 - Math.Abs(2 * smooth - 1)); // Valley-ridge fold.
             }
             amplitude *= 0.5;
         }
@@ -1680,22 +1675,22 @@ public sealed partial class GameRenderer
         }
 
         var stone = Blend(_theme.SurfaceMid, _theme.SurfaceLight, 0.35 + rng.NextDouble() * 0.3);
-        var glyph = new Canvas { IsHitTestVisible = false,
+        var rock = new Canvas { IsHitTestVisible = false,
             RenderTransform = new RotateTransform(Math.Atan2(normal.X, -normal.Y) * 180 / Math.PI) };
         var shadow = new Ellipse { Width = size * 2.6, Height = size * 0.7,
             Fill = new RadialGradientBrush(Color.FromArgb(112, 0, 0, 0), Color.FromArgb(0, 0, 0, 0)) };
         Canvas.SetLeft(shadow, -size * 1.1);
         Canvas.SetTop(shadow, -size * 0.35);
-        glyph.Children.Add(shadow);
-        glyph.Children.Add(new Polygon { Points = shape,
+        rock.Children.Add(shadow);
+        rock.Children.Add(new Polygon { Points = shape,
             Fill = new LinearGradientBrush(stone, Darken(_theme.SurfaceDark),
                 new Point(0.2, 0), new Point(0.8, 1)),
             Stroke = new SolidColorBrush(Darken(_theme.SurfaceDark)), StrokeThickness = 0.8,
             StrokeLineJoin = PenLineJoin.Round });
-        Canvas.SetLeft(glyph, ground.X);
-        Canvas.SetTop(glyph, ground.Y);
-        _rockLayer.Children.Add(glyph);
-        _rocks.Add((glyph, ground, size));
+        Canvas.SetLeft(rock, ground.X);
+        Canvas.SetTop(rock, ground.Y);
+        _rockLayer.Children.Add(rock);
+        _rocks.Add((rock, ground, size));
     }
 
     /// <summary>Fades away the rocks near a blast. The blast clears a slightly

@@ -97,7 +97,7 @@ public sealed class MartianVisual
 
     UIElement BuildDome()
     {
-        const double Radius = 68;
+        const double Radius = Player.DomeRadius;
         var glass = GameRenderer.Glass;
         var skin = new PathFigure(
             new Point(-Radius, 0),
