@@ -372,7 +372,7 @@ internal static class SoundSynth
 	private static float[] Reloaded()
 	{
 		var rng = new Random(10);
-		var pad = new Filter(); var hp = new Filter();
+		var lp = new Filter(); var hp = new Filter();
 		const double t0 = 0, t1 = .09;
 		return Build(.22, t =>
 		{
@@ -382,7 +382,7 @@ internal static class SoundSynth
 				var u = t - s;
 				if (u >= 0) hit += Math.Exp(-u * 120) * Noise(rng) + .4 * Math.Sin(2 * Tau * 900 * u) * Math.Exp(-u * 60);
 			}
-			return pad.Low(hp.High(hit, 600), 6000);
+			return lp.Low(hp.High(hit, 600), 6000);
 		});
 	}
 

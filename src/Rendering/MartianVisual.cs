@@ -66,7 +66,7 @@ public sealed class MartianVisual
         {
             var direction = Math.Atan2(-origin.Y, -origin.X) + (rng.NextDouble() - 0.5) * 2.4;
             var point = origin;
-            var seen = new List<PathSegment>();
+            var segments = new List<PathSegment>();
             var steps = 3 + rng.Next(3);
             for (var i = 0; i < steps; i++)
             {
@@ -74,7 +74,7 @@ public sealed class MartianVisual
                 point += new Vector(Math.Cos(direction), Math.Sin(direction)) * (6 + rng.NextDouble() * 9);
                 if (point.Y > -2) break;
                 if ((point - default(Point)).Length > r - 1) break;
-                seen.Add(new LineSegment(point, true));
+                segments.Add(new LineSegment(point, true));
                 if (rng.NextDouble() < 0.3)
                 {
                     var offshoot = direction + (rng.Next(2) * 2 - 1) * (0.6 + rng.NextDouble() * 0.5);
@@ -83,7 +83,7 @@ public sealed class MartianVisual
                         figures.Add(new PathFigure(point, [new LineSegment(tip, true)], false));
                 }
             }
-            if (seen.Count > 0) figures.Add(new PathFigure(origin, seen, false));
+            if (segments.Count > 0) figures.Add(new PathFigure(origin, segments, false));
         }
         return new Path
         {
