@@ -676,6 +676,8 @@ public sealed class GameEngine
         vent.Step(dt);
         if (vent.Finished)
         {
+            foreach (var (p, dealt) in _burnPending.Where(b => b.Value > 0).ToList()) PlayerDamaged?.Invoke(p, dealt);
+            _burnPending.Clear();
             Vent = null;
             _nextEruptionIn = Between(MinEruptionGap, MaxEruptionGap);
             VentSealed?.Invoke(vent.X);

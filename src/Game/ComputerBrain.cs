@@ -203,7 +203,7 @@ public sealed class ComputerBrain
         }
 
         double lo = self.MinX, hi = self.MaxX;
-        double best = self.X, bestWorth = double.MaxValue;
+        double best = self.X, bestWorth = undesirability(self.X);
         for (int i = 0; i <= MoveSamples; i++)
         {
             double candidate = lo + (hi - lo) * i / MoveSamples;
